@@ -1,0 +1,13 @@
+namespace DriveConnector.Core;
+
+/// <summary>
+/// Engine lifecycle states reported in ConnectionStatus.
+/// </summary>
+public enum EngineState
+{
+    Disconnected,
+    Idle,
+    Syncing,
+    Paused,
+    Error,
+}
