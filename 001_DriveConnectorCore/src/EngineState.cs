@@ -6,6 +6,7 @@ namespace DriveConnector.Core;
 public enum EngineState
 {
     Disconnected,
+    Connecting,
     Idle,
     Syncing,
     Paused,
