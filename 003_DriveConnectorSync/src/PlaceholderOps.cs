@@ -13,7 +13,7 @@ internal static class PlaceholderOps
     private const uint OpenFlagExclusive = 1;
     private const uint OpenFlagWriteAccess = 2;
     private const uint OpenFlagDeleteAccess = 4;
-    private const uint ReparseTagCloud1 = 0x9000101A;
+    internal const uint ReparseTagCloud1 = 0x9000101A;
     private const int ShcneUpdateItem = 0x2000;
 
     /// Converts an existing, content-complete file into a placeholder. Nothing is

@@ -17,7 +17,7 @@ public sealed class SyncEngine : IDisposable
     public IReadOnlyList<ConnectionStatus> Statuses =>
         _sessions.Values.Select(s => s.Snapshot()).OrderBy(s => s.Name).ToList();
 
-    public async Task StartAllAsync(AppConfig config, CancellationToken cancellationToken)
+    public async Task StartAllAsync(AppConfig config, CancellationToken cancellationToken = default)
     {
         // Any running sessions are stopped and the old lifetime token is cancelled before a new
         // one is made.
@@ -38,7 +38,7 @@ public sealed class SyncEngine : IDisposable
         }
     }
 
-    public async Task StartConnectionAsync(S3ConnectionConfig connection, CancellationToken cancellationToken)
+    public async Task StartConnectionAsync(S3ConnectionConfig connection, CancellationToken cancellationToken = default)
     {
         // Only the supported storage endpoint may be connected.
         if (!AppConstants.IsMibeVikEndpoint(connection.Endpoint))
@@ -87,7 +87,7 @@ public sealed class SyncEngine : IDisposable
         StatusChanged?.Invoke();
     }
 
-    public async Task SyncNowAsync(Guid id, CancellationToken cancellationToken)
+    public async Task SyncNowAsync(Guid id, CancellationToken cancellationToken = default)
     {
         if (!_sessions.TryGetValue(id, out var session))
             throw new InvalidOperationException("Connection is not running.");
