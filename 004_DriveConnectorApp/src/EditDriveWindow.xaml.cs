@@ -73,15 +73,13 @@ public partial class EditDriveWindow : Window
             }
         }
 
-        _connection.Name = name;
-        _connection.DriveLetter = letter;
-        // This check runs after the name and letter have already been written to the connection,
-        // so a failure here leaves them changed while the dialog stays open.
-        if (!AppConstants.IsDiskSpaceEndpoint(_connection.Endpoint))
+        if (!AppConstants.IsMibeVikEndpoint(_connection.Endpoint))
         {
             StatusText.Text = "This connection is not a DiskSpace drive.";
             return;
         }
+        _connection.Name = name;
+        _connection.DriveLetter = letter;
         DialogResult = true;
         Close();
     }

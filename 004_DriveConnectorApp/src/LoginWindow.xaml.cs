@@ -1,6 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using DriveConnector.App.DiskSpace;
+using DriveConnector.App.MibeVik;
 using DriveConnector.Core;
 
 namespace DriveConnector.App;
@@ -11,11 +11,11 @@ namespace DriveConnector.App;
 /// </summary>
 public partial class LoginWindow : Window
 {
-    private readonly DiskSpaceAccount _account;
+    private readonly MibeVikAccount _account;
     private string? _challenge;
     private string _email = "";
 
-    public LoginWindow(DiskSpaceAccount account)
+    public LoginWindow(MibeVikAccount account)
     {
         _account = account;
         InitializeComponent();
@@ -43,7 +43,7 @@ public partial class LoginWindow : Window
         TestModeBanner.Visibility = isTest ? Visibility.Visible : Visibility.Collapsed;
         Title = isTest ? "Sign in to DiskSpace — TEST MODE" : "Sign in to DiskSpace";
         // In test mode the fixed address is used instead of the typed one.
-        _account.UseServer(isTest ? "tester@demo.example" : typed);
+        _account.UseServer(isTest ? AppConstants.TestAccountEmail : typed);
     }
 
     // Only one option section may be open at a time.

@@ -253,3 +253,144 @@ public partial class App : Application
         base.OnExit(e);
     }
 }
+
+/// <summary>The per-user Run entry that starts the program when the user signs in.</summary>
+public static class StartupRegistration
+{
+    private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
+
+    public static void Apply(bool enabled)
+    {
+        // Called on every save, so a registry that refuses the write must not fail the save.
+        try
+        {
+            using var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(RunKey);
+            if (enabled)
+                key.SetValue(AppConstants.RunValueName, "\"" + Environment.ProcessPath + "\"");
+            else
+                key.DeleteValue(AppConstants.RunValueName, throwOnMissingValue: false);
+        }
+        catch (Exception ex)
+        {
+            AppLog.Warn("Could not update the startup entry: " + ex.Message);
+        }
+    }
+}
+
+/// <summary>
+/// The notification-area icon: its tooltip sums up the drives, a double-click opens the settings
+/// window, and its menu reaches the dialogs for connecting and editing drives.
+/// </summary>
+public sealed class TrayService : IDisposable
+{
+    private readonly App _app;
+    private readonly Forms.NotifyIcon _icon;
+
+    public TrayService(App app)
+    {
+        _app = app;
+        _icon = new Forms.NotifyIcon
+        {
+            Icon = System.Drawing.SystemIcons.Application,
+            Text = AppConstants.ProductName,
+            ContextMenuStrip = new Forms.ContextMenuStrip(),
+            Visible = true,
+        };
+        _icon.DoubleClick += (_, _) => _app.ShowSettings();
+        // Rebuilt on each opening, so the drive list and the pause state are current. A menu with no
+        // items yet opens cancelled, so the opening is let through once the items are there.
+        _icon.ContextMenuStrip.Opening += (_, e) =>
+        {
+            BuildMenu(_icon.ContextMenuStrip);
+            e.Cancel = false;
+        };
+    }
+
+    public void Refresh()
+    {
+        var statuses = _app.Engine.Statuses;
+        var summary = statuses.Count == 0
+            ? "no drives connected"
+            : string.Join(", ", statuses.GroupBy(s => s.State).Select(g => $"{g.Count()} {g.Key.ToString().ToLowerInvariant()}"));
+        var text = AppConstants.ProductName + ": " + summary;
+        // The notify icon refuses a tooltip longer than 127 characters.
+        _icon.Text = text.Length > 127 ? text[..127] : text;
+    }
+
+    private void BuildMenu(Forms.ContextMenuStrip menu)
+    {
+        menu.Items.Clear();
+        menu.Items.Add("Open " + AppConstants.ProductName, null, (_, _) => _app.ShowSettings());
+        menu.Items.Add("Connect drives…", null, async (_, _) => await ConnectDrivesAsync());
+        menu.Items.Add(new Forms.ToolStripSeparator());
+        foreach (var connection in _app.Config.Connections)
+            menu.Items.Add($"Edit {connection.Name}…", null, async (_, _) => await EditDriveAsync(connection));
+        var paused = _app.Config.Connections.Count > 0 && _app.Config.Connections.All(c => c.Paused);
+        menu.Items.Add(paused ? "Resume syncing" : "Pause syncing", null, (_, _) => SetPaused(!paused));
+        menu.Items.Add(new Forms.ToolStripSeparator());
+        menu.Items.Add("Exit", null, (_, _) => _app.Shutdown());
+    }
+
+    private async Task ConnectDrivesAsync()
+    {
+        if (!await _app.EnsureSignedInAsync(null))
+            return;
+        var error = await _app.LoadDrivesAsync();
+        if (_app.Drives is null)
+        {
+            System.Windows.MessageBox.Show(error ?? "No MibeVik Drives were returned.", AppConstants.ProductName);
+            return;
+        }
+
+        var setup = new DriveSetupWindow(_app.Drives, _app.Config.Connections);
+        if (setup.ShowDialog() != true)
+            return;
+        foreach (var connection in setup.Created)
+        {
+            connection.Connected = true;
+            _app.Config.Connections.Add(connection);
+            _app.SaveConfig();
+            try
+            {
+                await _app.Engine.StartConnectionAsync(connection);
+                new DriveReadyWindow(connection).ShowDialog();
+            }
+            catch (Exception ex)
+            {
+                // As in the settings window: a drive that fails to start is saved as not connected.
+                connection.Connected = false;
+                _app.SaveConfig();
+                System.Windows.MessageBox.Show(ex.Message, "Connect");
+            }
+        }
+    }
+
+    private async Task EditDriveAsync(S3ConnectionConfig connection)
+    {
+        if (new EditDriveWindow(connection, _app.Config.Connections).ShowDialog() != true)
+            return;
+        _app.SaveConfig();
+        if (!connection.Connected)
+            return;
+        // Restarted so the drive letter and its label follow the edit.
+        try { await _app.Engine.StartConnectionAsync(connection); }
+        catch (Exception ex) { System.Windows.MessageBox.Show(ex.Message, "Edit drive"); }
+    }
+
+    private void SetPaused(bool paused)
+    {
+        foreach (var connection in _app.Config.Connections)
+        {
+            connection.Paused = paused;
+            _app.Engine.SetPaused(connection.Id, paused);
+        }
+        _app.SaveConfig();
+    }
+
+    public void Dispose()
+    {
+        _icon.Visible = false;
+        _icon.ContextMenuStrip?.Dispose();
+        _icon.Dispose();
+    }
+}

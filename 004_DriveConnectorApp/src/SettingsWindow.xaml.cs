@@ -89,7 +89,7 @@ public partial class SettingsWindow : Window
                 "Sign out", MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
             if (choice == MessageBoxResult.Cancel) return;
             // Yes removes the credentials and clears the rows; No keeps the rows on screen.
-            await _app.SignOutAsync(removeCredentials: choice == MessageBoxResult.Yes);
+            await _app.SignOutAsync(clearConnections: choice == MessageBoxResult.Yes);
             if (choice == MessageBoxResult.Yes)
                 Rows.Clear();
             StatusText.Text = "";
