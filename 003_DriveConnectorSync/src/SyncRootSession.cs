@@ -177,7 +177,9 @@ internal sealed class SyncRootSession : IDisposable
                 ProviderId = AppConstants.ProviderId,
             };
             // Folders are listed on demand in full, files are downloaded progressively, and any
-            // local change clears the in-sync state that the poll loop looks for.
+            // local change clears the in-sync state that the poll loop looks for. The root is
+            // filled by the poll instead: it keeps the files of earlier runs, and only folders
+            // made from the bucket, with nothing local in them, are listed on demand.
             var policies = new CF_SYNC_POLICIES
             {
                 StructSize = (uint)Marshal.SizeOf<CF_SYNC_POLICIES>(),
@@ -185,10 +187,11 @@ internal sealed class SyncRootSession : IDisposable
                 PopulationPrimary = CF_POPULATION_POLICY_FULL,
                 InSync = CF_INSYNC_POLICY_TRACK_ALL,
             };
-            var hr = CfRegisterSyncRoot(root, ref registration, ref policies, CF_REGISTER_FLAG_MARK_IN_SYNC_ON_ROOT);
+            const uint flags = CF_REGISTER_FLAG_DISABLE_ON_DEMAND_POPULATION_ON_ROOT | CF_REGISTER_FLAG_MARK_IN_SYNC_ON_ROOT;
+            var hr = CfRegisterSyncRoot(root, ref registration, ref policies, flags);
             // A root registered by an earlier run needs the update flag.
             if (hr < 0)
-                hr = CfRegisterSyncRoot(root, ref registration, ref policies, CF_REGISTER_FLAG_UPDATE | CF_REGISTER_FLAG_MARK_IN_SYNC_ON_ROOT);
+                hr = CfRegisterSyncRoot(root, ref registration, ref policies, flags | CF_REGISTER_FLAG_UPDATE);
             ThrowIfFailed(hr, "CfRegisterSyncRoot");
         }
         finally
@@ -310,9 +313,7 @@ internal sealed class SyncRootSession : IDisposable
             Report("Could not list " + directory, ex);
         }
 
-        // Entries already on disk (local files not uploaded yet, or placeholders a poll created)
-        // would fail the transfer.
-        var fresh = Children(relative, items).Where(i => !Exists(Path.Combine(directory, _mapper.FileNameFromKey(i.Key)))).ToList();
+        var fresh = Children(relative, items).ToList();
         using var batch = new PlaceholderBatch(fresh, _mapper);
         Execute(snapshot, CfOperationType.TransferPlaceholders, new CF_OPERATION_PARAMETERS
         {
@@ -645,8 +646,6 @@ internal sealed class SyncRootSession : IDisposable
         key.Length > prefix.Length
         && key.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)
         && key.AsSpan(prefix.Length).TrimEnd('/').IndexOf('/') < 0;
-
-    private static bool Exists(string path) => File.Exists(path) || Directory.Exists(path);
 
     private static PlaceholderIdentity ToIdentity(S3Item item) => new()
     {

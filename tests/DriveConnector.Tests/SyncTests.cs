@@ -89,6 +89,24 @@ public sealed class CallbackSnapshotTests
     }
 }
 
+public sealed class CloudFilterLayoutTests
+{
+    private static int Offset<T>(string field) => (int)Marshal.OffsetOf<T>(field);
+
+    [Fact]
+    public void Structures_HaveTheDocumented64BitLayouts()
+    {
+        Assert.Equal((48, 40), (Marshal.SizeOf<CloudFilterNative.CF_OPERATION_INFO>(), Offset<CloudFilterNative.CF_OPERATION_INFO>("RequestKey")));
+        Assert.Equal((16, 24, 36), (Offset<CloudFilterNative.CF_OPERATION_PARAMETERS>("Buffer"),
+            Offset<CloudFilterNative.CF_OPERATION_PARAMETERS>("PlaceholderArray"), Offset<CloudFilterNative.CF_OPERATION_PARAMETERS>("EntriesProcessed")));
+        Assert.Equal((88, 48, 56, 80), (Marshal.SizeOf<CloudFilterNative.CF_PLACEHOLDER_CREATE_INFO>(),
+            Marshal.SizeOf<CloudFilterNative.CF_FS_METADATA>(), Offset<CloudFilterNative.CF_PLACEHOLDER_CREATE_INFO>("FileIdentity"),
+            Offset<CloudFilterNative.CF_PLACEHOLDER_CREATE_INFO>("CreateUsn")));
+        Assert.Equal((72, 52), (Marshal.SizeOf<CloudFilterNative.CF_SYNC_REGISTRATION>(), Offset<CloudFilterNative.CF_SYNC_REGISTRATION>("ProviderId")));
+        Assert.Equal((24, 16), (Marshal.SizeOf<CloudFilterNative.CF_SYNC_POLICIES>(), Marshal.SizeOf<CloudFilterNative.CF_CALLBACK_REGISTRATION>()));
+    }
+}
+
 [Collection(MotoCollection.Name)]
 public sealed class SyncEngineTests(MotoServer moto)
 {

@@ -51,6 +51,7 @@ public static class CloudFilterNative
     public const uint CF_CREATE_FLAG_NONE = 0;
     public const uint CF_REGISTER_FLAG_NONE = 0;
     public const uint CF_REGISTER_FLAG_UPDATE = 0x1;
+    public const uint CF_REGISTER_FLAG_DISABLE_ON_DEMAND_POPULATION_ON_ROOT = 0x2;
     public const uint CF_REGISTER_FLAG_MARK_IN_SYNC_ON_ROOT = 0x4;
     public const uint CF_CONNECT_FLAG_NONE = 0;
     public const ushort CF_HYDRATION_POLICY_PROGRESSIVE = 1;
