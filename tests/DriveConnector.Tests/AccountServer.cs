@@ -1,6 +1,3 @@
-using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using DriveConnector.App.MibeVik;
@@ -13,7 +10,7 @@ namespace DriveConnector.Tests;
 /// </summary>
 public sealed class AccountServer : IDisposable
 {
-    private readonly Process _process;
+    private readonly ServerProcess _server;
 
     public string DataDir { get; } = Directory.CreateTempSubdirectory("mibevik-account-").FullName;
 
@@ -21,45 +18,12 @@ public sealed class AccountServer : IDisposable
 
     public AccountServer()
     {
-        var port = FreePort();
-        Url = $"http://127.0.0.1:{port}/api/v1";
         // The credential stand-in is native code, which reads the process environment itself.
         setenv("CREDENTIAL_STORE_DIR", Path.Combine(DataDir, "credentials"), 1);
-        Environment.SetEnvironmentVariable(MibeVikAccount.ServerVariable, Url);
         var server = Path.Combine(AppContext.BaseDirectory, "AccountServer.dll");
-        _process = Process.Start(new ProcessStartInfo("dotnet", [server, "--urls", $"http://127.0.0.1:{port}", "--data", DataDir])
-        {
-            UseShellExecute = false,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        })!;
-        _process.OutputDataReceived += (_, _) => { };
-        _process.ErrorDataReceived += (_, _) => { };
-        _process.BeginOutputReadLine();
-        _process.BeginErrorReadLine();
-        var deadline = DateTime.UtcNow.AddSeconds(30);
-        while (true)
-        {
-            try
-            {
-                using var client = new TcpClient();
-                client.Connect(IPAddress.Loopback, port);
-                return;
-            }
-            catch (SocketException) when (DateTime.UtcNow < deadline && !_process.HasExited)
-            {
-                Thread.Sleep(100);
-            }
-        }
-    }
-
-    public static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
+        _server = new ServerProcess("dotnet", port => [server, "--urls", $"http://127.0.0.1:{port}", "--data", DataDir]);
+        Url = $"http://127.0.0.1:{_server.Port}/api/v1";
+        Environment.SetEnvironmentVariable(MibeVikAccount.ServerVariable, Url);
     }
 
     /// <summary>The last code the stand-in "mailed" to this address for this purpose.</summary>
@@ -70,9 +34,7 @@ public sealed class AccountServer : IDisposable
 
     public void Dispose()
     {
-        try { _process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
-        _process.WaitForExit(10_000);
-        _process.Dispose();
+        _server.Dispose();
         Directory.Delete(DataDir, recursive: true);
     }
 

@@ -99,7 +99,7 @@ public sealed class MibeVikAccountTests(AccountServer server)
         Assert.Null(CredentialStore.LoadSecret(AppConstants.SessionCredentialId));
 
         CredentialStore.SaveSecret(AppConstants.SessionCredentialId, $$"""{"email":"{{Alice}}","token":"kept"}""");
-        Environment.SetEnvironmentVariable(MibeVikAccount.ServerVariable, $"http://127.0.0.1:{AccountServer.FreePort()}/api/v1");
+        Environment.SetEnvironmentVariable(MibeVikAccount.ServerVariable, $"http://127.0.0.1:{ServerProcess.FreePort()}/api/v1");
         try
         {
             var offline = new MibeVikAccount();

@@ -1,6 +1,3 @@
-using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using Amazon.Runtime;
 using Amazon.S3;
 using DriveConnector.Core;
@@ -13,41 +10,9 @@ namespace DriveConnector.Tests;
 /// </summary>
 public sealed class MotoServer : IDisposable
 {
-    private readonly Process _process;
+    private readonly ServerProcess _server = new("moto_server", port => ["-H", "127.0.0.1", "-p", port.ToString()]);
 
-    public int Port { get; }
-
-    public MotoServer()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        _process = Process.Start(new ProcessStartInfo("moto_server", $"-H 127.0.0.1 -p {Port}")
-        {
-            UseShellExecute = false,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        })!;
-        _process.OutputDataReceived += (_, _) => { };
-        _process.ErrorDataReceived += (_, _) => { };
-        _process.BeginOutputReadLine();
-        _process.BeginErrorReadLine();
-        var deadline = DateTime.UtcNow.AddSeconds(30);
-        while (true)
-        {
-            try
-            {
-                using var client = new TcpClient();
-                client.Connect(IPAddress.Loopback, Port);
-                return;
-            }
-            catch (SocketException) when (DateTime.UtcNow < deadline && !_process.HasExited)
-            {
-                Thread.Sleep(200);
-            }
-        }
-    }
+    public int Port => _server.Port;
 
     /// <summary>A connection as the program saves it, pointed at this server.</summary>
     public S3ConnectionConfig Connection(string bucket) => new()
@@ -68,12 +33,7 @@ public sealed class MotoServer : IDisposable
         return s3;
     }
 
-    public void Dispose()
-    {
-        try { _process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
-        _process.WaitForExit(10_000);
-        _process.Dispose();
-    }
+    public void Dispose() => _server.Dispose();
 }
 
 [CollectionDefinition(Name)]
