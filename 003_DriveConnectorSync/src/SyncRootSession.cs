@@ -313,15 +313,15 @@ internal sealed class SyncRootSession : IDisposable
             Report("Could not list " + directory, ex);
         }
 
-        var fresh = Children(relative, items).ToList();
-        using var batch = new PlaceholderBatch(fresh, _mapper);
+        var children = Children(relative, items).ToList();
+        using var batch = new PlaceholderBatch(children, _mapper);
         Execute(snapshot, CfOperationType.TransferPlaceholders, new CF_OPERATION_PARAMETERS
         {
             Flags = status == STATUS_SUCCESS ? CF_OPERATION_TRANSFER_PLACEHOLDERS_FLAG_DISABLE_ON_DEMAND_POPULATION : 0,
             CompletionStatus = status,
-            PlaceholderTotalCount = fresh.Count,
+            PlaceholderTotalCount = children.Count,
             PlaceholderArray = batch.Pointer,
-            PlaceholderCount = (uint)fresh.Count,
+            PlaceholderCount = (uint)children.Count,
         });
     }
 
