@@ -37,6 +37,8 @@ internal sealed class SyncRootSession : IDisposable
     private string? _lastError;
     private DateTimeOffset? _lastPoll;
     private int _pendingOps;
+    /// <summary>The entry the poll is removing because the bucket no longer holds it; its delete callbacks leave the bucket alone.</summary>
+    private volatile string? _removing;
 
     public SyncRootSession(S3ConnectionConfig connection, string secret)
     {
@@ -69,13 +71,24 @@ internal sealed class SyncRootSession : IDisposable
             await Task.Run(() =>
             {
                 Directory.CreateDirectory(root);
-                // Cloud tags left by an earlier run or a crash make entries unreadable until stripped.
-                var repaired = PlaceholderOps.RepairTree(root);
-                if (repaired > 0)
-                    AppLog.Info($"Stripped {repaired} leftover cloud tags under {root}");
-                if (CloudReparse.HasCorruptPlaceholders(root))
-                    CloudReparse.ForceClearContents(root);
-                Register(root);
+                try
+                {
+                    Register(root);
+                }
+                catch (Exception ex)
+                {
+                    // Cloud tags left by a crash or another provider can keep the root from
+                    // registering. They are stripped only then: the drive's own placeholders stay
+                    // valid across a restart, and stripping them with no provider connected leaves
+                    // files never downloaded as zeros.
+                    AppLog.Warn($"Registering {root} failed, repairing its cloud tags: {ex.Message}");
+                    var repaired = PlaceholderOps.RepairTree(root);
+                    if (repaired > 0)
+                        AppLog.Info($"Stripped {repaired} leftover cloud tags under {root}");
+                    if (CloudReparse.HasCorruptPlaceholders(root))
+                        CloudReparse.ForceClearContents(root);
+                    Register(root);
+                }
                 Connect(root);
                 if (_connection.DriveLetter is { } letter)
                 {
@@ -379,8 +392,14 @@ internal sealed class SyncRootSession : IDisposable
         try
         {
             var isDirectory = (snapshot.Flags & CF_CALLBACK_DELETE_FLAG_IS_DIRECTORY) != 0;
-            SetActivity("Deleting " + Path.GetFileName(path));
-            await DeleteRemoteAsync(_mapper.ToS3Key(path, isDirectory), isDirectory).ConfigureAwait(false);
+            // An undelete, or a removal the poll makes itself, is only acknowledged.
+            var removedByPoll = _removing is { } removing && (path.Equals(removing, StringComparison.OrdinalIgnoreCase)
+                || path.StartsWith(removing + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
+            if (!removedByPoll && (snapshot.Flags & CF_CALLBACK_DELETE_FLAG_IS_UNDELETE) == 0)
+            {
+                SetActivity("Deleting " + Path.GetFileName(path));
+                await DeleteRemoteAsync(_mapper.ToS3Key(path, isDirectory), isDirectory).ConfigureAwait(false);
+            }
         }
         catch (Exception ex)
         {
@@ -514,16 +533,17 @@ internal sealed class SyncRootSession : IDisposable
         foreach (var path in Directory.EnumerateFileSystemEntries(directory).ToArray())
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var attributes = File.GetAttributes(path);
-            // desktop.ini and the like belong to Explorer, not to the drive.
-            if (attributes.HasFlag(FileAttributes.Hidden | FileAttributes.System))
-                continue;
-            var isDirectory = attributes.HasFlag(FileAttributes.Directory);
-            var key = _mapper.ToS3Key(path, isDirectory);
-            seen.Add(key);
-            remote.TryGetValue(key, out var item);
             try
             {
+                // An entry removed since the enumeration (an editor's temporary file) fails here.
+                var attributes = File.GetAttributes(path);
+                // desktop.ini and the like belong to Explorer, not to the drive.
+                if (attributes.HasFlag(FileAttributes.Hidden | FileAttributes.System))
+                    continue;
+                var isDirectory = attributes.HasFlag(FileAttributes.Directory);
+                var key = _mapper.ToS3Key(path, isDirectory);
+                seen.Add(key);
+                remote.TryGetValue(key, out var item);
                 if (isDirectory)
                     await SyncDirectoryAsync(path, key, item, remote, cancellationToken).ConfigureAwait(false);
                 else
@@ -565,7 +585,7 @@ internal sealed class SyncRootSession : IDisposable
             if (item is null)
             {
                 SetActivity("Removing " + Path.GetFileName(path));
-                File.Delete(path);
+                RemoveLocally(path, () => File.Delete(path));
             }
             else if (identity?.ETag != item.ETag)
             {
@@ -580,6 +600,8 @@ internal sealed class SyncRootSession : IDisposable
         {
             var conflict = ConflictNames.MakeConflictPath(path);
             File.Copy(path, conflict);
+            // A placeholder is only dehydrated in sync; the local edit is safe in the copy.
+            PlaceholderOps.SetInSync(path, true);
             PlaceholderOps.UpdateIdentity(path, ToIdentity(item), item.Size, item.LastModified, dehydrate: true);
             AppLog.Warn($"Conflict on {key}; the local copy is kept as {conflict}");
             return;
@@ -614,14 +636,25 @@ internal sealed class SyncRootSession : IDisposable
         if ((state & CF_PLACEHOLDER_STATE_PARTIAL) != 0)
         {
             if (removedRemotely)
-                Directory.Delete(path, recursive: true);
+                RemoveLocally(path, () => Directory.Delete(path, recursive: true));
             return;
         }
 
         await SyncFolderAsync(path, remote, cancellationToken).ConfigureAwait(false);
         // Local files that were new in it were uploaded above and keep the folder.
         if (removedRemotely && !Directory.EnumerateFileSystemEntries(path).Any())
-            Directory.Delete(path);
+            RemoveLocally(path, () => Directory.Delete(path));
+    }
+
+    /// <summary>
+    /// Removes an entry that the poll's listing lacked. Its key may have come back since (a rename,
+    /// a folder listed on demand), so the delete callbacks it raises touch nothing in the bucket.
+    /// </summary>
+    private void RemoveLocally(string path, Action remove)
+    {
+        _removing = path;
+        try { remove(); }
+        finally { _removing = null; }
     }
 
     private async Task UploadAsync(string path, string key, bool convert, CancellationToken cancellationToken)

@@ -134,7 +134,7 @@ public sealed class MibeVikAccountTests(AccountServer server)
     }
 
     [Fact]
-    public void UseServer_GivesTheTestAccountTheTestServer()
+    public async Task UseServer_GivesTheTestAccountTheTestServerUntilSignOut()
     {
         var account = For(" QA.Tester@mail.example ");
 
@@ -142,6 +142,11 @@ public sealed class MibeVikAccountTests(AccountServer server)
         Assert.Equal(AppConstants.TestApiBaseUrl, account.BaseUrl);
 
         account.UseServer(Alice);
+        Assert.False(account.IsTestMode);
+        Assert.Equal(server.Url, account.BaseUrl);
+
+        account.UseServer(AppConstants.TestAccountEmail);
+        await account.SignOutAsync();
         Assert.False(account.IsTestMode);
         Assert.Equal(server.Url, account.BaseUrl);
     }

@@ -59,6 +59,7 @@ public static class CloudFilterNative
     public const uint CF_INSYNC_POLICY_TRACK_ALL = 0x00FFFFFF;
     public const uint CF_OPERATION_TRANSFER_PLACEHOLDERS_FLAG_DISABLE_ON_DEMAND_POPULATION = 0x2;
     public const uint CF_CALLBACK_DELETE_FLAG_IS_DIRECTORY = 0x1;
+    public const uint CF_CALLBACK_DELETE_FLAG_IS_UNDELETE = 0x2;
     public const uint CF_CALLBACK_RENAME_FLAG_IS_DIRECTORY = 0x1;
     public const int STATUS_SUCCESS = 0;
     public const int STATUS_UNSUCCESSFUL = unchecked((int)0xC0000001);

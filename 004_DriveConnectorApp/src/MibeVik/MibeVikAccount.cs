@@ -165,6 +165,8 @@ public sealed class MibeVikAccount
         _token = null;
         Email = null;
         CredentialStore.DeleteSecret(AppConstants.SessionCredentialId);
+        // Test mode belongs to the test account's session only.
+        UseServer(null);
     }
 
     private async Task<Reply> SendAsync(HttpMethod method, string path, object? body)
