@@ -102,8 +102,9 @@ internal static class CloudReparse
                     // already been handled by the time its children are listed.
                     if ((attr & FileAttributeReparsePoint) != 0 && Strip(item))
                         stripped++;
-                    // Do not descend into a directory named like its parent once deeper than two levels.
-                    if (!isDir || depth >= 12) continue;
+                    // Do not descend into a directory named like its parent once deeper than two
+                    // levels, nor through a user's link or junction out of the root.
+                    if (!isDir || depth >= 12 || IsUserLink(item, attr)) continue;
                     string innerName = Path.GetFileName(item);
                     string outerName = Path.GetFileName(dir);
                     if (!string.IsNullOrEmpty(innerName) &&
@@ -117,14 +118,14 @@ internal static class CloudReparse
         return stripped;
     }
 
-    /// <summary>Whether any entry directly under <paramref name="root"/> is still a reparse point.</summary>
+    /// <summary>Whether any entry directly under <paramref name="root"/> still carries a cloud tag.</summary>
     public static bool HasCorruptPlaceholders(string root)
     {
         if (!Directory.Exists(root)) return false;
         foreach (var item in ListEntries(root))
         {
             uint attr = GetFileAttributes(item);
-            if (attr != uint.MaxValue && (attr & FileAttributeReparsePoint) != 0)
+            if (attr != uint.MaxValue && (attr & FileAttributeReparsePoint) != 0 && !IsUserLink(item, attr))
                 return true;
         }
         return false;
@@ -232,7 +233,7 @@ internal static class CloudReparse
             {
                 uint attr = GetFileAttributes(item);
                 if (attr == uint.MaxValue) continue;
-                if ((attr & FileAttributeDirectory) != 0)
+                if ((attr & FileAttributeDirectory) != 0 && !IsUserLink(item, attr))
                     stack.Push(item);
                 if ((attr & FileAttributeReparsePoint) != 0 && Strip(item, useCf: false))
                     stripped++;
@@ -245,6 +246,8 @@ internal static class CloudReparse
 
     public static bool Strip(string path, bool useCf)
     {
+        // Only cloud tags are stripped; a user's symbolic link or junction keeps its own.
+        if (IsUserLink(path, GetFileAttributes(path))) return false;
         // The Cloud Filter revert runs first when useCf is set; the raw reparse delete runs when
         // it is not allowed or returns false.
         if (!useCf || !RevertViaCf(path))
@@ -305,6 +308,23 @@ internal static class CloudReparse
                 DeviceIoControl(handle, FsctlDeleteReparsePoint, buf, buf.Length,
                     IntPtr.Zero, 0, out _, IntPtr.Zero);
             }
+        }
+        finally { CloseHandle(handle); }
+    }
+
+    /// <summary>Whether the entry is a reparse point whose tag is not an IO_REPARSE_TAG_CLOUD* one.</summary>
+    private static bool IsUserLink(string path, uint attr)
+    {
+        if (attr == uint.MaxValue || (attr & FileAttributeReparsePoint) == 0) return false;
+        // No access is needed to read the tag; open-reparse-point opens the link itself.
+        var handle = CreateFile(path, 0, FileShareRead | FileShareWrite | FileShareDelete,
+            IntPtr.Zero, OpenExisting, FileFlagOpenReparsePoint | FileFlagBackupSemantics, IntPtr.Zero);
+        if (handle == new IntPtr(-1)) return false;
+        try
+        {
+            // The cloud tags differ only in bits 12-15: 0x9000001A and 0x9000101A to 0x9000F01A.
+            uint tag = ReadReparseTag(handle);
+            return tag != 0 && (tag & 0xFFFF0FFFu) != 0x9000001Au;
         }
         finally { CloseHandle(handle); }
     }

@@ -102,7 +102,9 @@ public static class DriveLetterBinder
             Directory.CreateDirectory(folder);
             var ini = Path.Combine(folder, "desktop.ini");
             // The label is written as given; a label with line breaks would add entries to the
-            // ini.
+            // ini. Windows refuses to overwrite a hidden or system file, so the flags from an
+            // earlier write are cleared first.
+            if (File.Exists(ini)) File.SetAttributes(ini, FileAttributes.Normal);
             File.WriteAllText(ini, "[.ShellClassInfo]\r\nLocalizedResourceName=" + label + "\r\n");
             File.SetAttributes(ini, FileAttributes.Hidden | FileAttributes.System);
             // Explorer only reads desktop.ini in a folder that has the System attribute.
@@ -171,9 +173,10 @@ public static class DriveLetterBinder
             };
             using var process = Process.Start(info);
             if (process is null) return -1;
-            // After 15 seconds the wait gives up. ExitCode then throws because the process is
-            // still running, and the catch turns that into -1.
-            process.WaitForExit(15000);
+            // After 15 seconds the wait gives up and net.exe is killed, e.g. when it waits for
+            // credentials. ExitCode then gives -1, or throws before the kill ends the process,
+            // and the catch turns that into -1.
+            if (!process.WaitForExit(15000)) process.Kill(entireProcessTree: true);
             return process.ExitCode;
         }
         catch (Exception ex)

@@ -185,10 +185,12 @@ internal static class PlaceholderOps
             try
             {
                 var win32 = CfGetWin32HandleFromProtectedHandle(handle);
-                var buffer = Marshal.AllocHGlobal(64);
+                // The basic info block ends with the stored identity, so the buffer must hold the
+                // largest one or the call fails with more data.
+                var buffer = Marshal.AllocHGlobal(8192);
                 try
                 {
-                    hr = CfGetPlaceholderInfo(win32, CF_PLACEHOLDER_INFO_BASIC, buffer, 64, out _);
+                    hr = CfGetPlaceholderInfo(win32, CF_PLACEHOLDER_INFO_BASIC, buffer, 8192, out _);
                     if (hr < 0) return CF_PIN_STATE_UNSPECIFIED;
                     // The pin state is the first field of the basic info block.
                     return (uint)Marshal.ReadInt32(buffer, 0);
@@ -223,19 +225,20 @@ internal static class PlaceholderOps
         }, GCHandleType.Pinned);
         var hr = CfOpenFileWithOplock(path, OpenFlagWriteAccess, out var lockHandle);
         // The pinned buffers are freed here because the finally block below is not reached on this
-        // path.
-        if (hr < 0) { handle.Free(); metadata.Free(); return; }
+        // path. A failure throws, so the caller does not take stale data for the new identity.
+        if (hr < 0) { handle.Free(); metadata.Free(); ThrowIfFailed(hr, "CfOpenFileWithOplock"); return; }
         try
         {
-            if (!CfReferenceProtectedHandle(lockHandle)) return;
+            if (!CfReferenceProtectedHandle(lockHandle))
+                throw new InvalidOperationException("CfReferenceProtectedHandle failed.");
             try
             {
                 var win32 = CfGetWin32HandleFromProtectedHandle(lockHandle);
                 var flags = CF_UPDATE_FLAG_MARK_IN_SYNC;
                 if (dehydrate) flags |= CF_UPDATE_FLAG_DEHYDRATE;
-                // The HRESULT is ignored, so a failed update goes unreported.
-                CfUpdatePlaceholder(win32, metadata.AddrOfPinnedObject(), handle.AddrOfPinnedObject(),
+                hr = CfUpdatePlaceholder(win32, metadata.AddrOfPinnedObject(), handle.AddrOfPinnedObject(),
                     (uint)blob.Length, IntPtr.Zero, 0, flags, IntPtr.Zero, IntPtr.Zero);
+                ThrowIfFailed(hr, "CfUpdatePlaceholder");
             }
             finally { CfReleaseProtectedHandle(lockHandle); }
         }
