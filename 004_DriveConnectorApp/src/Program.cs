@@ -241,12 +241,13 @@ public partial class App : Application
         StartupRegistration.Apply(Config.StartWithWindows);
     }
 
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
         _tray?.Dispose();
         // Every engine stops before the mutex is released, so a new copy cannot start while sync
-        // is still shutting down.
-        await Engine.StopAllAsync();
+        // is still shutting down. The wait blocks: the dispatcher ends when OnExit returns, and
+        // the mutex can only be released on this thread. The engine never resumes on it.
+        Engine.StopAllAsync().GetAwaiter().GetResult();
         Engine.Dispose();
         _mutex?.ReleaseMutex();
         _mutex?.Dispose();

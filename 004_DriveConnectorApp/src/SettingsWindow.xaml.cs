@@ -129,6 +129,8 @@ public partial class SettingsWindow : Window
         if (_app.Drives is null)
         {
             StatusText.Text = error ?? "No MibeVik Drives were returned.";
+            // Rows from an earlier load stay on screen, so their edits must still be saved.
+            _loading = false;
             return;
         }
 
