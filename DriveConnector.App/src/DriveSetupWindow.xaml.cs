@@ -138,7 +138,7 @@ public partial class DriveSetupWindow : Window
                 ForcePathStyle = _info.PathStyle,
                 AllowInsecureHttp = false,
                 DriveLetter = drive,
-                PollIntervalSeconds = 20,
+                PollIntervalSeconds = AppConstants.DefaultPollSeconds,
             };
             // The Id must already be set, because both the default path and the secret key are
             // derived from this config.

@@ -29,7 +29,7 @@ public partial class EditDriveWindow : Window
         NameBox.Text = connection.Name;
 
         DriveLetterBox.Items.Add("(none)");
-        foreach (var letter in DriveConnector.Sync.DriveLetterBinder.AvailableLetters().Where(c => !_takenLetters.Contains(c)))
+        foreach (var letter in DriveLetterBinder.AvailableLetters().Where(c => !_takenLetters.Contains(c)))
             DriveLetterBox.Items.Add($"{letter}:");
 
         // The current letter may be missing from the available list (it may be in use by this

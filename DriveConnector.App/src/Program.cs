@@ -16,7 +16,7 @@ public partial class App : Application
     public AppConfig Config { get; private set; } = new();
     public SyncEngine Engine { get; } = new();
     public MibeVikAccount Account { get; } = new();
-    public MibeVik.DriveConnection? Drives { get; private set; }
+    public DriveConnection? Drives { get; private set; }
 
     /// <summary>
     /// Held for the whole process lifetime; releasing it lets a second copy start.
@@ -30,7 +30,7 @@ public partial class App : Application
         base.OnStartup(e);
         // Owning a named mutex in the Local namespace limits the app to one copy per user session;
         // a second launch finds it already exists and shuts down.
-        _mutex = new Mutex(true, @"Local\S3DriveConnector.SingleInstance", out bool created);
+        _mutex = new Mutex(true, AppConstants.MutexName, out bool created);
         if (!created)
         {
             // The second copy never owned the mutex, so it is disposed here and nulled so OnExit
@@ -168,7 +168,7 @@ public partial class App : Application
     /// Drops saved connections for buckets that are no longer part of this
     /// MibeVik account and refreshes access keys for the ones that are.
     /// </summary>
-    public async Task ApplyAccountKeys(MibeVik.DriveConnection info)
+    public async Task ApplyAccountKeys(DriveConnection info)
     {
         // Bucket matching ignores case, so "Photos" and "photos" count as the same bucket; a null
         // bucket name counts as the empty string.
@@ -222,7 +222,7 @@ public partial class App : Application
     {
         try
         {
-            MibeVik.DriveConnection info = await Account.GetDrivesAsync();
+            DriveConnection info = await Account.GetDrivesAsync();
             await ApplyAccountKeys(info);
         }
         catch (Exception ex)

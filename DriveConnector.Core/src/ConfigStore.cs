@@ -45,7 +45,7 @@ public sealed class ConfigStore
             // keep exactly 60.
             if (connection.PollIntervalSeconds <= 0 || connection.PollIntervalSeconds == 60)
             {
-                connection.PollIntervalSeconds = 20; // migrate old default
+                connection.PollIntervalSeconds = AppConstants.DefaultPollSeconds; // migrate old default
             }
         }
 

@@ -51,7 +51,6 @@ public static class CredentialStore
         var bytes = Encoding.Unicode.GetBytes(secret);
         // The byte array is pinned so the blob address stays valid during CredWrite.
         var blob = GCHandle.Alloc(bytes, GCHandleType.Pinned);
-        var blobTarget = GCHandle.Alloc(target, GCHandleType.Pinned);
         try
         {
             var cred = new CREDENTIAL
@@ -80,7 +79,6 @@ public static class CredentialStore
         finally
         {
             blob.Free();
-            blobTarget.Free();
         }
     }
 

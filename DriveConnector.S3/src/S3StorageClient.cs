@@ -255,7 +255,7 @@ public sealed class S3StorageClient : IDisposable
         var length = new FileInfo(localPath).Length;
         // Files of 8 MiB or more use multipart upload with 8 MiB parts; smaller files go in one
         // PUT.
-        if (length >= 8 * 1024 * 1024)
+        if (length >= AppConstants.MultipartThresholdBytes)
         {
             var uploadRequest = new TransferUtilityUploadRequest
             {

@@ -182,9 +182,8 @@ internal static class CloudReparse
     {
         try
         {
-            // 0x80 is FILE_ATTRIBUTE_NORMAL; it clears read-only so the deletes below are not
-            // refused.
-            if (GetFileAttributes(path) != uint.MaxValue) SetFileAttributes(path, 0x80);
+            // Normal clears read-only so the deletes below are not refused.
+            if (GetFileAttributes(path) != uint.MaxValue) SetFileAttributes(path, (uint)FileAttributes.Normal);
         }
         catch { /* ignore */ }
         // The entry may be a file or a directory, so both deletes are tried and the one that does
@@ -258,12 +257,12 @@ internal static class CloudReparse
             if (attrs != uint.MaxValue)
             {
                 // Clear reparse, pin and recall flags
-                attrs &= ~0x00000400u;      // reparse point
+                attrs &= ~FileAttributeReparsePoint;
                 attrs &= ~0x00100000u;      // UNPINNED
                 attrs &= ~0x00080000u;      // PINNED
                 attrs &= ~0x00400000u;      // RECALL_ON_DATA_ACCESS
                 attrs &= ~0x00040000u;      // RECALL_ON_OPEN
-                SetFileAttributes(path, attrs == 0 ? 0x80 : attrs);
+                SetFileAttributes(path, attrs == 0 ? (uint)FileAttributes.Normal : attrs);
             }
         }
         catch { /* ignore */ }

@@ -76,9 +76,9 @@ public static class DriveLetterBinder
         }
         var root = $"{letter}:\\";
         // DRIVEADD makes Explorer reread the drive as if newly mounted, so the new label shows up.
-        CloudFilterNative.SHChangeNotify(DriveConnector.Sync.Native.CloudFilterNative.SHCNE_DRIVEADD, DriveConnector.Sync.Native.CloudFilterNative.SHCNF_PATHW, root, null);
-        CloudFilterNative.SHChangeNotify(ShcneUpdateItem, DriveConnector.Sync.Native.CloudFilterNative.SHCNF_PATHW, root, null);
-        CloudFilterNative.SHChangeNotify(DriveConnector.Sync.Native.CloudFilterNative.SHCNE_ASSOCCHANGED, DriveConnector.Sync.Native.CloudFilterNative.SHCNF_IDLIST, null, null);
+        CloudFilterNative.SHChangeNotify(CloudFilterNative.SHCNE_DRIVEADD, CloudFilterNative.SHCNF_PATHW, root, null);
+        CloudFilterNative.SHChangeNotify(ShcneUpdateItem, CloudFilterNative.SHCNF_PATHW, root, null);
+        CloudFilterNative.SHChangeNotify(CloudFilterNative.SHCNE_ASSOCCHANGED, CloudFilterNative.SHCNF_IDLIST, null, null);
     }
 
     /// <summary>
@@ -206,9 +206,9 @@ public static class DriveLetterBinder
         if (unc is null) yield break;
         // For example, \\localhost\C$\Sync becomes "##localhost#C$#Sync".
         var expected = "##" + unc.TrimStart('\\').Replace('\\', '#');
-        using var base_ = Registry.CurrentUser.OpenSubKey(
+        using var mountPoints = Registry.CurrentUser.OpenSubKey(
             @"Software\Microsoft\Windows\CurrentVersion\Explorer\MountPoints2");
-        var names = base_?.GetSubKeyNames().Where(n => n.Equals(expected, StringComparison.OrdinalIgnoreCase))
+        var names = mountPoints?.GetSubKeyNames().Where(n => n.Equals(expected, StringComparison.OrdinalIgnoreCase))
             .ToArray() ?? Array.Empty<string>();
         if (names.Length == 0) { yield return expected; yield break; }
         foreach (var name in names) yield return name;

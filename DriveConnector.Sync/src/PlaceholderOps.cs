@@ -135,8 +135,8 @@ internal static class PlaceholderOps
         {
             var attr = NativeMethods.GetFileAttributes(path);
             if (attr == 0xFFFFFFFF) return false;
-            // 0x400 is FILE_ATTRIBUTE_REPARSE_POINT; without it the file cannot be a placeholder.
-            if ((attr & 0x00000400) == 0) return false;
+            // Without a reparse point the file cannot be a placeholder.
+            if ((attr & (uint)FileAttributes.ReparsePoint) == 0) return false;
             var state = CfGetPlaceholderStateFromAttributeTag(attr, ReparseTagCloud1);
             return (state & CF_PLACEHOLDER_STATE_PLACEHOLDER) != 0;
         }
@@ -209,8 +209,8 @@ internal static class PlaceholderOps
     {
         var blob = identity.ToBytes();
         var handle = GCHandle.Alloc(blob, GCHandleType.Pinned);
-        // Every timestamp is set to the remote last-modified time. The attribute is directory
-        // (0x10) or normal (0x80).
+        // Every timestamp is set to the remote last-modified time. The attribute is directory or
+        // normal.
         var metadata = GCHandle.Alloc(new CF_FS_METADATA
         {
             BasicInfo = new FILE_BASIC_INFO
@@ -219,7 +219,7 @@ internal static class PlaceholderOps
                 LastAccessTime = ToFileTime(lastModified),
                 LastWriteTime = ToFileTime(lastModified),
                 ChangeTime = ToFileTime(lastModified),
-                FileAttributes = (uint)(identity.IsDirectory ? 0x10 : 0x80),
+                FileAttributes = (uint)(identity.IsDirectory ? FileAttributes.Directory : FileAttributes.Normal),
             },
             FileSize = size,
         }, GCHandleType.Pinned);

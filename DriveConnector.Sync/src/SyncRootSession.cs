@@ -793,7 +793,7 @@ internal sealed class SyncRootSession : IDisposable
                             LastAccessTime = time,
                             LastWriteTime = time,
                             ChangeTime = time,
-                            FileAttributes = item.IsDirectory ? 0x10u : 0x80u,
+                            FileAttributes = (uint)(item.IsDirectory ? FileAttributes.Directory : FileAttributes.Normal),
                         },
                         FileSize = item.IsDirectory ? 0 : item.Size,
                     },
